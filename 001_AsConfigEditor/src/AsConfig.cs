@@ -1,0 +1,1245 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Windows.Forms;
+using System.IO;
+using System.Reflection;
+using System.ComponentModel;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Linq;
+
+namespace AsConfigEditor
+{
+    public sealed class AsConfig<T> : IDisposable
+    {
+        #region -== Private Members ==-
+
+        #region Base
+        private List<string> _EncryptFields = new List<string>();
+        private List<string> _ErrorList = new List<string>();
+        private string _Filename = null;
+        private string _EncryptPassword = "Password00";
+        private object _ConfigObject = null;
+        private Form _EditForm = null;
+        private DataSet _Config = null;
+        private bool _IsBinarySerialized = false;
+        private bool _IsNewCreated = false;
+        #endregion
+
+        #region GUI builder
+        Type parentType = null;
+        #endregion
+
+        #endregion
+        #region -== Constructor ==-
+
+        public AsConfig()
+        {
+            ShowPasswordText = false;
+            UIType = AsConfigEditorType.System;
+
+        }
+        #endregion
+        #region -== GUI Functions ==-
+
+        private void CheckFormResize(ref int ctrlY, ref int ctrlX, Form frm, int ContainerHeight, Control ctrlEdit, ref int RowLimit)
+        {
+            int maxY = ctrlY
+                + ctrlEdit.Height + 10; //new row
+
+            int maxYWithContainer = frm.Height
+                + ctrlEdit.Height + 10;
+
+            int maxX = frm.Width
+                + ctrlEdit.Left
+                + ctrlEdit.Width
+                + 10;
+
+            if (maxY > Screen.PrimaryScreen.WorkingArea.Height - 200)
+            {
+                ctrlY = 5;
+                RowLimit++;
+                frm.Width = maxX;
+                ctrlX = ctrlEdit.Left
+                    + ctrlEdit.Width
+                    + 2;
+            }
+
+            if (maxY - ctrlEdit.Height >= ContainerHeight)
+            {
+                frm.Height = maxYWithContainer;
+            }
+
+        }
+
+        private Control CreateEditControl(Type typ, string ColName)
+        {
+            Control ctl = null;
+            if (typ == typeof(int))
+                ctl = new NumericUpDown();
+
+            else if (typ == typeof(DateTime))
+                ctl = new DateTimePicker();
+
+            else if (typ == typeof(bool))
+                ctl = new CheckBox();
+
+            else
+            {
+                ctl = new TextBox();
+
+                if (_EncryptFields.IndexOf(ColName) > -1)
+                    (ctl as TextBox).PasswordChar = '*';
+            }
+            return ctl;
+        }
+
+        private TabControl FindPageControl(Control ctl)
+        {
+            TabControl tct = null;
+            foreach (Control ctl1 in ctl.Controls)
+            {
+                if (ctl1 is TabControl)
+                    tct = ctl1 as TabControl;
+
+            }
+            return tct;
+        }
+
+        private Panel CreateControls(Form parentForm, int ContainerHeight, Type obj)
+        {
+            //add controls
+            int ctrlX = 5;
+            int ctrlY = 10;
+            int rowLimit = 0;
+            int MaxCols = 1;
+            int ctrlLabelWidth = 150;
+            int ctrlEditWidth = 250;
+
+            int fixedwidth = ctrlX
+                    + 2
+                    + ctrlLabelWidth
+                    + 2
+                    + ctrlEditWidth + 20;
+
+            parentForm.Width = fixedwidth * MaxCols;
+
+            TabControl tctCtrl = new TabControl();
+            PropertyInfo[] ctrls = obj.GetProperties();
+
+            //create tab
+            TabPage pg = new TabPage();
+            pg.Text = obj.Name;
+            tctCtrl.TabPages.Add(pg);
+
+            Panel pnl = new Panel
+            {
+                Top = 0,
+                Dock = DockStyle.Fill,
+                Name = "pnlControls" + obj.Name
+            };
+
+            pg.Controls.Add(pnl);
+
+            foreach (PropertyInfo ctrl in ctrls)
+            {
+                Label ctrlLabel = null;
+                Control ctrlEdit = CreateEditControl(ctrl.PropertyType, ctrl.Name);
+                ctrlEdit.Name = "ctl" + ctrl.Name;
+                //create control for each property
+                TypeCode typCode = Type.GetTypeCode(ctrl.PropertyType);
+                if (typCode == TypeCode.Object)
+                {
+                    Panel pnlC = CreateControls(parentForm, ContainerHeight, ctrl.PropertyType);
+                    TabControl tabPages = FindPageControl(pg);
+                    if (tabPages == null)
+                    {
+                        TabControl tbc = new TabControl()
+                        {
+                            Dock = DockStyle.Bottom
+                        };
+                        tabPages = tbc;
+                        pg.Controls.Add(tabPages);
+                    }
+                    else
+                    {
+                        TabPage tpg = new TabPage(ctrl.Name);
+                        tabPages.TabPages.Add(tpg);
+                        tpg.Controls.Add(pnlC);
+                    }
+
+
+                }
+                else
+                {
+                    if (!(ctrlEdit is CheckBox))
+                    {
+                        Label lbl = new Label
+                        {
+                            Name = "lbl" + ctrl.Name,
+                            Text = ctrl.Name,
+                            Top = ctrlY,
+                            Left = ctrlX,
+                            Width = ctrlLabelWidth,
+                            AutoSize = false
+                        };
+
+
+                        ctrlLabel = lbl;
+
+                    }
+
+                    if (ctrlLabel != null)
+                    {
+                        pnl.Controls.Add(ctrlLabel);
+                    }
+
+                    pnl.Controls.Add(ctrlEdit);
+
+                    if (ctrlLabel != null)
+                    {
+                        ctrlEdit.Left = ctrlLabel.Left + ctrlLabel.Width + 2;
+                    }
+                    else
+                    {
+                        ctrlEdit.Left = ctrlX;
+                    }
+
+                    ctrlEdit.Top = ctrlY;
+                    ctrlEdit.Width = ctrlEditWidth;
+                    ctrlEdit.Tag = ctrl.Name;
+                    string ctrlOldValue = string.Empty;
+
+                    rowLimit += 1;
+                    ctrlX = ctrlEdit.Left
+                        + ctrlEdit.Width
+                        + 2;
+
+                    if (rowLimit >= MaxCols)
+                    {
+                        ctrlY += ctrlEdit.Height + 3;
+                        ctrlX = 5;
+                    }
+
+
+                }
+
+                CheckFormResize(ref ctrlY, ref ctrlX, parentForm, ContainerHeight, ctrlEdit, ref MaxCols);
+            }
+            return pnl;
+        }
+
+        private void PopulateData(DataSet dsConfig, Form editForm)
+        {
+
+            foreach (DataTable tbl in dsConfig.Tables)
+            {
+                foreach (DataColumn col in tbl.Columns)
+                {
+                    Control[] ctlFnd = editForm.Controls.Find("ctl" + col.Caption, true);
+                    if (ctlFnd != null)
+                    {
+                        if (ctlFnd.Length > 0)
+                        {
+                            if (tbl.Rows[0][col].GetType() != typeof(DBNull))
+                            {
+                                try
+                                {
+                                    if (ctlFnd[0] is NumericUpDown)
+                                    {
+                                        (ctlFnd[0] as NumericUpDown).Value = (decimal)tbl.Rows[0][col];
+                                    }
+                                    else if (ctlFnd[0] is DateTimePicker)
+                                    {
+                                        (ctlFnd[0] as DateTimePicker).Value = (DateTime)tbl.Rows[0][col];
+                                    }
+                                    else if (ctlFnd[0] is CheckBox)
+                                    {
+                                        (ctlFnd[0] as CheckBox).Checked = (bool)tbl.Rows[0][col];
+                                    }
+                                    else
+                                    {
+                                        ctlFnd[0].Text = tbl.Rows[0][col].ToString();
+
+                                    }
+                                } catch { }
+                            }
+                        }
+                    }
+                }
+            }
+
+        }
+
+        private Form CreateEditForm(DataSet dsConfig, AsConfigEditorType editorType)
+        {
+            Form cfgForm = new Form();
+            cfgForm.Name = "EditForm";
+            cfgForm.Text = "Config";
+            cfgForm.Width = 600;
+            cfgForm.Height = 400;
+            cfgForm.FormBorderStyle = FormBorderStyle.FixedDialog;
+
+            Panel pnlMain = new Panel();
+            pnlMain.Name = "pnlMain";
+            pnlMain.Dock = DockStyle.Fill;
+
+            Panel pnlBottom = new Panel
+            {
+                Name = "pnlBottom",
+                Height = 30,
+                Dock = DockStyle.Bottom
+            };
+
+            cfgForm.StartPosition = FormStartPosition.CenterScreen;
+            cfgForm.MaximizeBox = false;
+            cfgForm.MinimizeBox = false;
+
+
+            cfgForm.Controls.AddRange(new Panel[] { pnlMain, pnlBottom });
+
+            //create buttons
+            Button btnCancel = new Button();
+            btnCancel.Name = "btnCancel";
+            btnCancel.Width = 75;
+            btnCancel.Height = 23;
+            btnCancel.Text = "&Cancel";
+            btnCancel.DialogResult = DialogResult.Cancel;
+            btnCancel.Top = 3;
+            btnCancel.Left = cfgForm.Width
+                - btnCancel.Width
+                - 20;
+
+            btnCancel.Anchor = AnchorStyles.Bottom
+                | AnchorStyles.Right;
+
+            Button btnSave = new Button();
+            btnSave.Name = "btnOK";
+            btnSave.Width = 75;
+            btnSave.Height = 23;
+            btnSave.Text = "&Save";
+            btnSave.DialogResult = DialogResult.OK;
+            btnSave.Top = 3;
+            btnSave.Left = btnCancel.Left
+                - btnSave.Width - 5;
+
+            btnSave.Anchor = AnchorStyles.Bottom
+                | AnchorStyles.Right;
+
+            pnlBottom.Controls.AddRange(new Button[] { btnSave, btnCancel });
+
+            if (editorType == AsConfigEditorType.UserFriendly)
+            {
+
+
+                TabControl pgControl = new TabControl();
+                pgControl.Name = "pgControl";
+                pgControl.Dock = DockStyle.Fill;
+                TabControl tctCtrl = pgControl;
+                pnlMain.Controls.Add(tctCtrl);
+                //create controls from table config
+                //add controls
+                int ctrlX = 5;
+                int ctrlY = 10;
+                int rowLimit = 0;
+                int MaxCols = 1;
+                int ctrlLabelWidth = 150;
+                int ctrlEditWidth = 250;
+
+                int fixedwidth = ctrlX
+                        + 2
+                        + ctrlLabelWidth
+                        + 2
+                        + ctrlEditWidth + 20;
+
+                cfgForm.Width = fixedwidth * MaxCols;
+
+                cfgForm.Height = 200;
+                cfgForm.FormBorderStyle = FormBorderStyle.FixedDialog;
+
+                foreach (DataTable tbl in _Config.Tables)
+                {
+                    TabPage pg = new TabPage(tbl.TableName);
+
+                    //for each control
+                    ctrlX = 5;
+                    ctrlY = 5;
+                    rowLimit = 0;
+                    foreach (DataColumn col in tbl.Columns)
+                    {
+                        //set label name and width
+                        TypeCode typCode = Type.GetTypeCode(col.DataType);
+                        if (typCode != TypeCode.Object)
+                        {
+                            Control ctrl = CreateEditControl(col.DataType, col.Caption);
+                            ctrl.Name = "ctl" + col.Caption;
+
+                            Label lbl = new Label
+                            {
+                                Name = "lbl" + col.Caption,
+                                Text = col.Caption,
+                                Top = ctrlY,
+                                Left = ctrlX,
+                                Width = ctrlLabelWidth,
+                                AutoSize = false
+                            };
+
+
+                            pg.Controls.Add(lbl);
+
+
+                            pg.Controls.Add(ctrl);
+                            ctrl.Left = lbl.Left + lbl.Width + 2;
+                            ctrl.Top = ctrlY;
+                            ctrl.Width = ctrlEditWidth;
+                            ctrl.Tag = col.Caption;
+
+
+
+
+                            if (tbl.Rows.Count > 0)
+                            {
+
+                                if (_EncryptFields.IndexOf(col.Caption) < 0)
+                                {
+                                    if (tbl.Rows[0][col].GetType() != typeof(DBNull))
+                                    {
+                                        try
+                                        {
+                                            if (ctrl is CheckBox)
+                                            {
+                                                (ctrl as CheckBox).Checked = (bool)tbl.Rows[0][col];
+                                            }
+                                            else if (ctrl is NumericUpDown)
+                                            {
+                                                (ctrl as NumericUpDown).Value = decimal.Parse(tbl.Rows[0][col].ToString());
+
+                                            }
+                                            else if (ctrl is DateTimePicker)
+                                            {
+                                                (ctrl as DateTimePicker).Value = (DateTime)tbl.Rows[0][col];
+                                            }
+                                            else
+                                            {
+                                                ctrl.Text = tbl.Rows[0][col].ToString();
+                                            }
+                                        }
+                                        catch
+                                        {
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    try
+                                    {
+                                        ctrl.Text = CryptorEngine.Decrypt(tbl.Rows[0][col].ToString(), _EncryptPassword, true);
+                                    }
+                                    catch
+                                    { }
+
+                                }
+
+                            }
+
+                            rowLimit += 1;
+                            ctrlX = ctrl.Left
+                                + ctrl.Width
+                                + 2;
+
+                            if (rowLimit >= MaxCols)
+                            {
+                                ctrlY += ctrl.Height + 3;
+                                ctrlX = 5;
+                            }
+
+                            CheckFormResize(ref ctrlY, ref ctrlX, cfgForm, pnlMain.Height, ctrl, ref MaxCols);
+                        }
+                    }
+
+                    tctCtrl.TabPages.Add(pg);
+                }
+            }
+            else
+            {
+                PropertyGrid pg = new PropertyGrid
+                {
+                    Dock = DockStyle.Fill,
+                    ToolbarVisible = false
+                };
+                pg.Font = new Font(pg.Font.FontFamily, 10.0f);
+                pg.SelectedObject = Configuration;
+                pnlMain.Controls.Add(pg);
+            }
+            return cfgForm;
+        }
+
+        #endregion
+        #region -== Data Functions ==-
+
+        private bool IsClassType(Type t)
+        {
+            Type eType = t.GetElementType();
+            string arrName = string.Empty;
+            if (eType != null)
+            {
+                arrName = eType.Name.ToLower();
+            }
+            bool isClassTyp = (t.Name.ToLower() != "string"
+                && (t.FullName.Contains("System.String") == false)
+                && t.Name.ToLower() != "int16"
+                && (t.FullName.Contains("System.Int16") == false)
+                && t.Name.ToLower() != "int32"
+                && (t.FullName.Contains("System.Int32") == false)
+                && t.Name.ToLower() != "int64"
+                && (t.FullName.Contains("System.Int64") == false)
+                && t.Name.ToLower() != "boolean"
+                && (t.FullName.Contains("System.Boolean") == false)
+                && t.Name.ToLower() != "datetime"
+                && (t.FullName.Contains("System.DateTime") == false));
+
+            return isClassTyp;
+        }
+
+        private object CreateObject(DataSet dsConfig, string tblName, Type typ)
+        {
+            DataTable tbl = dsConfig.Tables[tblName];
+
+            object objRet =null;
+            if (typ.IsArray)
+            {
+                Type elemtype = typ.GetElementType();
+                Array objRetArray = Array.CreateInstance(elemtype, tbl.Rows.Count);
+                object retobj = null;
+                foreach (DataRow dr in tbl.Rows)
+                {
+                    retobj = Activator.CreateInstance(elemtype);
+                    PropertyInfo[] streetProperty = elemtype.GetProperties();
+                    foreach (PropertyInfo pinfo in streetProperty)
+                    {
+                        if (dr[pinfo.Name].GetType() != typeof(DBNull))
+                            pinfo.SetValue(retobj, dr[pinfo.Name], null);
+                    }
+                    objRetArray.SetValue(retobj, tbl.Rows.IndexOf(dr));
+                }
+                objRet = objRetArray;
+            }
+
+
+
+            if (typ.BaseType.IsGenericType || typ.IsGenericType)
+            {
+                TypeCode typCode = Type.GetTypeCode(typ);
+
+                PropertyInfo[] objProps = typ.GetProperties();
+
+                objRet = (Object)Activator.CreateInstance(typ);
+
+                Type t_ElementType = typ.GetProperty("Item").PropertyType;
+
+                object objc = null;
+
+                MethodInfo method = objRet.GetType().GetMethod("Add");
+
+                if (tbl != null)
+                {
+                    if (tbl.Rows.Count > 0)
+                    {
+                        foreach (DataRow dr in tbl.Rows)
+                        {
+                            if (IsClassType(t_ElementType))
+                            {
+                                objc = Activator.CreateInstance(t_ElementType);
+                                PropertyInfo[] streetProperty2 = t_ElementType.GetProperties();
+                                foreach (PropertyInfo pinfo in streetProperty2)
+                                {
+                                    if (dr[pinfo.Name].GetType() != typeof(DBNull))
+                                        pinfo.SetValue(objc, dr[pinfo.Name], null);
+                                }
+                            }
+                            else
+                            {
+                                if (dr[0].GetType() != typeof(DBNull))
+                                {
+                                    objc = dr[0];
+                                }
+                            }
+                            method.Invoke(objRet, new object[] { objc });
+                        }
+                    }
+                    else
+                    {
+                        if (IsClassType(t_ElementType))
+                        {
+                            objc = Activator.CreateInstance(t_ElementType);
+                        }
+                        else
+                        {
+                            objc = new object();
+                            if (t_ElementType == typeof(string))
+                            {
+                                objc = string.Empty;
+                            }
+                        }
+
+
+                        object[] param = new object[] { objc };
+                        method.Invoke(objRet, param);
+
+                    }
+                }
+            }
+            else
+            {
+
+                PropertyInfo[] objProps = typ.GetProperties();
+                TypeCode typCode = TypeCode.Empty;
+                objRet = Activator.CreateInstance(typ);
+
+                //if this type is a class
+                if (typ.IsClass)
+                {
+                    foreach (PropertyInfo objProp in objProps)
+                    {
+                        try
+                        {
+
+                            //populate property value from
+                            //config table
+                            if (objProp.PropertyType == typeof(string))
+                            {
+                                if (_EncryptFields.IndexOf(objProp.Name) < 0)
+                                {
+                                    objProp.SetValue(objRet, tbl.Rows[0][objProp.Name].ToString(), null);
+                                }
+                                else
+                                {
+                                    string content = tbl.Rows[0][objProp.Name].ToString();
+                                    content = CryptorEngine.Decrypt(content, _EncryptPassword, true);
+                                    objProp.SetValue(objRet, content, null);
+                                    if (!ShowPasswordText)
+                                    {
+                                        object[] attrs = objProp.PropertyType.GetCustomAttributes(typeof(PasswordPropertyTextAttribute), false);
+
+                                        if (attrs.Length == 0)
+                                        {
+                                            object val = objProp.GetValue(objRet, null);
+
+                                            PasswordPropertyTextAttribute passwordAttribute = new PasswordPropertyTextAttribute(true);
+                                            DescriptionAttribute descriptionAttribute = new DescriptionAttribute("This property is encrypted");
+
+                                            TypeDescriptor.AddAttributes(objProp, passwordAttribute);
+                                        }
+
+                                    }
+                                }
+                            }
+                            else if (objProp.PropertyType == typeof(int))
+                            {
+                                objProp.SetValue(objRet, (int)tbl.Rows[0][objProp.Name], null);
+                            }
+                            else if (objProp.PropertyType == typeof(decimal))
+                            {
+                                objProp.SetValue(objRet, (decimal)tbl.Rows[0][objProp.Name], null);
+
+                            }
+                            else if (objProp.PropertyType == typeof(DateTime))
+                            {
+                                objProp.SetValue(objRet, (DateTime)tbl.Rows[0][objProp.Name], null);
+
+                            }
+                            else
+                            {
+                                objProp.SetValue(objRet, tbl.Rows[0][objProp.Name].ToString(), null);
+                            }
+                        }
+                        catch (Exception err)
+                        {
+                            _ErrorList.Add("Error Setting property value of [" + objProp.Name + "] " + err.Message);
+                        }
+
+                        //if Object
+                        typCode = Type.GetTypeCode(objProp.PropertyType);
+                        if (typCode == TypeCode.Object || objProp.PropertyType.IsEnum)
+                        {
+                            if (!objProp.PropertyType.IsGenericType && !objProp.PropertyType.IsEnum && !objProp.PropertyType.BaseType.IsGenericType)
+                            {
+                                var tconvattrs = objProp.PropertyType.GetCustomAttributes(typeof(TypeConverterAttribute), false);
+                                if (tconvattrs.Length == 0)
+                                {
+                                    TypeConverterAttribute expandable = new TypeConverterAttribute(typeof(ExpandableObjectConverter));
+
+                                    TypeDescriptor.AddAttributes(objProp.PropertyType, expandable);
+                                }
+                            }
+
+                            object objPropVal = CreateObject(dsConfig, objProp.Name, objProp.PropertyType);
+                            try
+                            {
+                                objProp.SetValue(objRet, objPropVal, null);
+                            }
+                            catch (Exception err)
+                            {
+                                _ErrorList.Add("Error Setting property value of [" + objProp.Name + "] " + err.Message);
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    if (typ.IsEnum)
+                    {
+                        //get value of enum
+                        if (tbl != null)
+                        {
+                            if (tbl.Rows[0].GetType() != typeof(DBNull))
+                            {
+                                string rowValue = tbl.Rows[0]["Value"].ToString();
+                                try
+                                {
+                                    objRet = Enum.Parse(typ, tbl.Rows[0]["Value"].ToString());
+                                }
+                                catch (Exception err)
+                                {
+                                    _ErrorList.Add("Error parsing enum of property [" + typ.Name + "] " + err.Message);
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        if (tbl != null)
+                        {
+                            if (typ == typeof(Color))
+                            {
+                                if (tbl.Rows[0].GetType() != typeof(DBNull))
+                                {
+                                    PropertyInfo t = typ.GetProperty("Name");
+
+                                    string cValue = tbl.Rows[0]["Value"].ToString().Replace("Color [", "").Replace("]", "");
+                                    string[] colorArray = cValue.Split(',');
+                                    Color cret = Color.Empty;
+                                    if (colorArray.Length == 4)
+                                    {
+                                        short red = Convert.ToInt16(colorArray[0].Split('=')[1]);
+                                        short green = Convert.ToInt16(colorArray[1].Split('=')[1]);
+                                        short blue = Convert.ToInt16(colorArray[2].Split('=')[1]);
+                                        short alpha = Convert.ToInt16(colorArray[3].Split('=')[1]);
+                                        cret = Color.FromArgb(red, green, blue, alpha);
+
+                                    }
+                                    else
+                                    {
+                                        cret = Color.FromName(cValue);
+                                    }
+                                    objRet = cret;
+
+                                }
+                            }
+                        }
+                    }
+                }
+
+            }
+
+            return objRet;
+
+
+        }
+
+        private Object FillObject(Type objType)
+        {
+            parentType = objType;
+            Object objRet = CreateObject(_Config, _Config.Tables[0].TableName, objType);
+
+            return objRet;
+        }
+
+        private void SaveChanges(Form EditForm, AsConfigEditorType editorType)
+        {
+            if (_IsBinarySerialized == false)
+            {
+                if (editorType == AsConfigEditorType.UserFriendly)
+                {
+
+                    TabControl pg = EditForm.Controls["pnlMain"].Controls["pgControl"] as TabControl;
+
+                    if (pg != null)
+                    {
+                        foreach (TabPage pnl in pg.TabPages)
+                        {
+                            string queryName = pnl.Text;
+
+                            foreach (Control ctl in pnl.Controls)
+                            {
+
+                                try
+                                {
+                                    if (!(ctl is Label))
+                                    {
+                                        if (ctl is CheckBox)
+                                            _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = (ctl as CheckBox).Checked;
+                                        else if (ctl is DateTimePicker)
+                                            _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = (ctl as DateTimePicker).Value;
+                                        else if (ctl is NumericUpDown)
+                                            _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = (ctl as NumericUpDown).Value;
+                                        else
+                                        {
+                                            if (_EncryptFields.IndexOf(ctl.Tag.ToString()) < 0)
+                                            {
+                                                _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = ctl.Text;
+                                            }
+                                            else
+                                            {
+                                                try
+                                                {
+                                                    _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = CryptorEngine.Encrypt(ctl.Text, _EncryptPassword, true);
+
+                                                }
+                                                catch (Exception err)
+                                                {
+                                                    _ErrorList.Add("Error encrypting fields whiel saving changes. Property [" + ctl.Tag.ToString() + "] " + err.Message);
+                                                }
+                                            }
+
+                                        }
+                                    }
+                                }
+                                catch (System.Exception err)
+                                {
+                                    _ErrorList.Add("Error saving changes. " + err.Message);
+                                }
+                            }
+
+                        }
+
+                    }
+                }
+                else
+                {
+                    SetDataSetValuesFromObject(Configuration, _Config, Configuration.GetType().Name);
+
+                }
+
+                _Config.WriteXmlSchema(Path.ChangeExtension(_Filename, "xsd"));
+                _Config.WriteXml(_Filename);
+            }
+            else
+            {
+                SaveAsBinary(_Filename);
+            }
+        }
+
+        #endregion
+        #region -== Serialization Functions ==-
+
+        private void CreateConfigTable(DataSet dsConfig, string tblName, Type objType)
+        {
+            PropertyInfo[] objProps = null;
+            Object[] objProp = null;
+            TypeCode typCode;
+            Type t = null;
+
+            if (objType.FullName == "System.Object")
+                return;
+
+            if (objType.BaseType.IsGenericType || objType.IsArray || objType.IsGenericType)
+            {
+                if (objType.BaseType.IsGenericType || objType.IsGenericType)
+                {
+                    typCode = Type.GetTypeCode(objType);
+                    objProp = new Object[1];
+                    objProps = objType.GetProperty("Item").PropertyType.GetProperties();
+                }
+                else if (objType.IsArray)
+                {
+                    objProp = new Object[1];
+                    t = objType.GetElementType();
+                    objProps = t.GetProperties();
+                }
+            }
+            else
+            {
+                if (objType.IsClass)
+                {
+                    objProps = objType.GetProperties();
+                    objProp = new Object[objProps.Length];
+                }
+                else
+                {
+                    objProp = new Object[1];
+                }
+            }
+            DataTable tbl = _Config.Tables.Add(tblName);
+
+            if (IsClassType(objType))
+            {
+                if (objProps != null)
+                {
+                    for (int i = 0; i < objProps.Length; i++)
+                    {
+                        tbl.Columns.Add(objProps[i].Name, objProps[i].PropertyType);
+                        typCode = Type.GetTypeCode(objProps[i].PropertyType);
+                        if (typCode == TypeCode.Object || objProps[i].PropertyType.IsEnum)
+                        {
+                            CreateConfigTable(dsConfig, objProps[i].Name, objProps[i].PropertyType);
+                        }
+                    }
+                }
+                else
+                {
+                    tbl.Columns.Add("Value");
+                    objProp = new Object[1];
+                }
+            }
+            else
+            {
+                try
+                {
+                    tbl.Columns.Add("Value", objType.GetProperty("Item").PropertyType);
+
+                }
+                catch (Exception err)
+                {
+                    _ErrorList.Add("Error creating configTable for class [" + objType.Name + "] " + err.Message);
+                }
+            }
+            dsConfig.Tables[tblName].Rows.Add(objProp);
+        }
+
+        private void SetDataSetValuesFromObject(Object obj, DataSet dsConfig, string tblName)
+        {
+            PropertyInfo[] objProps = null;
+
+            DataTable tbl = dsConfig.Tables[tblName];
+            Type objType = obj.GetType();
+
+            if (objType.BaseType.IsGenericType || objType.IsGenericType)
+            {
+                int objCount = (int)obj.GetType().GetProperty("Count").GetValue(obj, null);
+
+                object objc = null;
+
+                tbl.Rows.Clear();
+                for (int i = 0; i < objCount; i++)
+                {
+                    objc = obj.GetType().GetProperty("Item").GetValue(obj, new object[] { i });
+
+                    if (objc != null)
+                    {
+                        objProps = objc.GetType().GetProperties();
+                        Object[] objVals = new Object[objProps.Length];
+                        if (IsClassType(objc.GetType()))
+                        {
+                            for (int j = 0; j < objProps.Length; j++)
+                            {
+                                objVals[j] = objProps[j].GetValue(objc, null);
+                            }
+                        }
+                        else
+                        {
+                            objVals = new Object[] { objc };
+                        }
+                        tbl.Rows.Add(objVals);
+                    }
+                }
+            }
+            else
+            {
+                objProps = objType.GetProperties();
+                TypeCode typCode = TypeCode.Empty;
+                if (objType.IsClass)
+                {
+                    foreach (PropertyInfo objProp in objProps)
+                    {
+                        typCode = Type.GetTypeCode(objProp.PropertyType);
+                        if (IsClassType(objProp.PropertyType) || objProp.PropertyType.IsGenericType)
+                        {
+                            SetDataSetValuesFromObject(objProp.GetValue(obj, null), dsConfig, objProp.Name);
+                        }
+                        else
+                        {
+                            object objVal = null;
+                            try
+                            {
+                                objVal = objProp.GetValue(obj, null);
+                                if (_EncryptFields.IndexOf(objProp.Name) > -1)
+                                {
+                                    objVal = CryptorEngine.Encrypt(objVal.ToString(), _EncryptPassword, true);
+                                }
+
+                            }
+                            catch (Exception err)
+                            {
+                                _ErrorList.Add("Error decrypting password protected property [" + err.Message + "] " + err.Message);
+                            }
+                            tbl.Rows[0][objProp.Name] = objVal;
+
+                        }
+                    }
+                }
+                else
+                {
+                    if (objType.IsEnum)
+                    {
+                        MethodInfo mthd = objType.GetMethods()[2];
+                        object oValue = mthd.Invoke(obj, null);
+                        tbl.Rows[0]["Value"] = oValue;
+
+                    }
+                    else
+                    {
+
+                        try
+                        {
+                            if (objType == typeof(Color))
+                            {
+                                MethodInfo mthd = objType.GetMethod("ToString");
+                                object oValue = mthd.Invoke(obj, null);
+                                tbl.Rows[0]["Value"] = oValue;
+                            }
+
+                        }
+                        catch (Exception err)
+                        {
+                            _ErrorList.Add("Error setting value of color property [" + objType.Name + "]" + err.Message);
+                        }
+                    }
+                }
+            }
+        }
+
+        private void CreateConfig(string SaveToFilename, Type objType)
+        {
+            FreeDataSet();
+
+            _Config = new DataSet(Path.GetFileNameWithoutExtension(SaveToFilename));
+
+            string prefix = Path.GetFileNameWithoutExtension(SaveToFilename);
+            string nm = objType.Name;
+
+            _Config.Namespace = prefix;
+            CreateConfigTable(_Config, nm, objType);
+            _Config.WriteXmlSchema(Path.ChangeExtension(SaveToFilename, ".xsd"));
+            _Config.WriteXml(SaveToFilename);
+
+            _Filename = SaveToFilename;
+            FreeEditForm();
+            _EditForm = CreateEditForm(_Config, AsConfigEditorType.System);
+            _IsNewCreated = true;
+        }
+        private void SaveAsBinary(string SaveToFilename)
+        {
+            BinaryFormatter formatter = new BinaryFormatter();
+
+            using (FileStream fs = new FileStream(_Filename, FileMode.OpenOrCreate))
+            {
+                formatter.Serialize(fs, _ConfigObject);
+            }
+        }
+        private void CheckSerialization(Type objType)
+        {
+
+        }
+
+        #endregion
+        #region -== Dispose Functions ==-
+
+        private void FreeEditForm()
+        {
+            if (_EditForm != null)
+            {
+                _EditForm.Dispose();
+
+            }
+        }
+
+        private void FreeDataSet()
+        {
+            if (_Config != null)
+            {
+                _Config.Dispose();
+            }
+        }
+
+        public void Dispose()
+        {
+            _Filename = "";
+            FreeDataSet();
+            FreeEditForm();
+        }
+
+        #endregion
+
+        #region -== External Methods ==-
+
+        public void LoadConfig(string Filename, bool IsSerialized)
+        {
+            T firstobj = Activator.CreateInstance<T>();
+            Type tp = firstobj.GetType();
+            _IsBinarySerialized = IsSerialized;
+
+            //clear error log
+            _ErrorList.Clear();
+
+            //save the filename for reference
+            _Filename = Filename;
+            //free edit form
+            FreeEditForm();
+
+            //Object Deserialization
+
+            if (_IsBinarySerialized == false)
+            {
+                //check if file exists 
+                if (File.Exists(_Filename) == false)
+                {
+                    //if not create a new file from object config
+                    CreateConfig(_Filename, tp);
+                }
+                else
+                {
+                    //createnew DataSet
+                    _Config = new DataSet();
+
+                    //check if schema exists
+                    string fnSchema;
+                    try
+                    {
+                        fnSchema = (Path.ChangeExtension(_Filename, ".xsd"));
+                        if (File.Exists(fnSchema) == false)
+                        {
+                            _Config.ReadXml(_Filename);
+                            _Config.WriteXmlSchema(fnSchema);
+                        }
+                        //load the schema
+                        _Config.ReadXmlSchema(fnSchema);
+                        //load the configxml
+                        _Config.ReadXml(_Filename);
+                    }
+                    catch (Exception err)
+                    {
+                        throw new Exception("Invalid XML format" + Environment.NewLine + err.Message);
+                    }
+                }
+                //initialize config object
+                _ConfigObject = FillObject(tp);
+            }
+            else
+            {
+                try
+                {
+                    //check if file exists 
+                    if (File.Exists(_Filename) == false)
+                    {
+                        _ConfigObject = Activator.CreateInstance(tp);
+                        SaveAsBinary(_Filename);
+                    }
+                    else
+                    {
+                        BinaryFormatter formatter = new BinaryFormatter();
+
+                        using (FileStream fs = File.Open(Filename, FileMode.Open))
+                        {
+                            _ConfigObject = formatter.Deserialize(fs);
+                        }
+                    }
+                }
+                catch (Exception err)
+                {
+                    throw new Exception("Invalid serialized object" + Environment.NewLine + err.Message);
+                }
+
+            }
+
+        }
+
+        public void LoadConfig(string Filename)
+        {
+            _Filename = Filename;
+            FreeDataSet();
+
+            _Config = new DataSet();
+            try
+            {
+                //check existing schema
+                _Config.ReadXmlSchema(Path.ChangeExtension(_Filename, ".xsd"));
+                //load the config
+                _Config.ReadXml(_Filename);
+            }
+            catch (Exception err)
+            {
+                throw new Exception("Invalid XML format" + Environment.NewLine + err.Message);
+            }
+        }
+
+        public void EcnryptProperties(string EncryptPassword, params string[] PropertyNames)
+        {
+            _EncryptPassword = EncryptPassword;
+            _EncryptFields.Clear();
+            foreach (string p in PropertyNames)
+            {
+                _EncryptFields.Add(p);
+            }
+
+        }
+
+        public DialogResult ShowEditor()
+        {
+            FreeEditForm();
+
+
+            _EditForm = CreateEditForm(_Config, UIType);
+            DialogResult dr = DialogResult.Cancel;
+            try
+            {
+                dr = _EditForm.ShowDialog();
+
+                if (dr == DialogResult.OK || _IsNewCreated)
+                {
+                     try
+                     {
+                      SaveChanges(_EditForm, UIType);
+                 
+                     }
+                     catch (Exception err)
+                     {
+                      throw new Exception("Unable to save changes" + Environment.NewLine + err.Message);
+                     }
+                }
+            }
+            catch (Exception err)
+            {
+                throw err;
+            }
+
+
+            return dr;
+        }
+        #region -== External Properties ==-
+
+
+        public bool IsLoaded { get; private set; }
+        public T Configuration
+        {
+            get
+            {
+                return (T)_ConfigObject;
+            }
+        }
+        public string[] ErrorLog
+        {
+            get
+            {
+                return _ErrorList.ToArray();
+            }
+        }
+        public AsConfigEditorType UIType { get; set; }
+        public bool ShowPasswordText { get; set; }
+        #endregion
+        #endregion
+
+    }
+}
