@@ -498,7 +498,9 @@ namespace AsConfigEditor
                 && t.Name.ToLower() != "boolean"
                 && (t.FullName.Contains("System.Boolean") == false)
                 && t.Name.ToLower() != "datetime"
-                && (t.FullName.Contains("System.DateTime") == false));
+                && (t.FullName.Contains("System.DateTime") == false)
+                && t.Name.ToLower() != "decimal"
+                && (t.FullName.Contains("System.Decimal") == false));
 
             return isClassTyp;
         }
@@ -529,7 +531,7 @@ namespace AsConfigEditor
 
 
 
-            if (typ.BaseType.IsGenericType || typ.IsGenericType)
+            else if (typ.BaseType.IsGenericType || typ.IsGenericType)
             {
                 TypeCode typCode = Type.GetTypeCode(typ);
 
@@ -649,6 +651,10 @@ namespace AsConfigEditor
                             {
                                 objProp.SetValue(objRet, (DateTime)tbl.Rows[0][objProp.Name], null);
 
+                            }
+                            else if (objProp.PropertyType == typeof(bool))
+                            {
+                                objProp.SetValue(objRet, (bool)tbl.Rows[0][objProp.Name], null);
                             }
                             else
                             {
@@ -916,16 +922,16 @@ namespace AsConfigEditor
             DataTable tbl = dsConfig.Tables[tblName];
             Type objType = obj.GetType();
 
-            if (objType.BaseType.IsGenericType || objType.IsGenericType)
+            if (objType.BaseType.IsGenericType || objType.IsGenericType || objType.IsArray)
             {
-                int objCount = (int)obj.GetType().GetProperty("Count").GetValue(obj, null);
+                int objCount = ((System.Collections.IList)obj).Count;
 
                 object objc = null;
 
                 tbl.Rows.Clear();
                 for (int i = 0; i < objCount; i++)
                 {
-                    objc = obj.GetType().GetProperty("Item").GetValue(obj, new object[] { i });
+                    objc = ((System.Collections.IList)obj)[i];
 
                     if (objc != null)
                     {
@@ -1153,6 +1159,7 @@ namespace AsConfigEditor
                 }
 
             }
+            IsLoaded = true;
 
         }
 
@@ -1173,6 +1180,7 @@ namespace AsConfigEditor
             {
                 throw new Exception("Invalid XML format" + Environment.NewLine + err.Message);
             }
+            IsLoaded = true;
         }
 
         public void EcnryptProperties(string EncryptPassword, params string[] PropertyNames)

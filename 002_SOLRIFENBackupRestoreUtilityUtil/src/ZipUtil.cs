@@ -134,7 +134,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
         static AsFileRepositoryItemPath GetFileFolder(Uri uri)
         {
             AsFileRepositoryItemPath result = new AsFileRepositoryItemPath();
-            string[] inputs = uri.OriginalString.Split('/');
+            string[] inputs = uri.OriginalString.Split('/', '\\');
             result.FileVersion = inputs[inputs.Length - 1];
             result.FileFolder = inputs[inputs.Length - 2];
             result.RootFolder = inputs[inputs.Length - 3];
@@ -142,7 +142,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
         }
         static string GetFilenameFromUri(Uri uri)
         {
-            string[] inputs = uri.OriginalString.Split('/');
+            string[] inputs = uri.OriginalString.Split('/', '\\');
             return inputs[inputs.Length - 1];
         }
 

@@ -1,0 +1,8 @@
+namespace AsConfigEditor
+{
+    public enum AsConfigEditorType
+    {
+        System,
+        UserFriendly
+    }
+}
