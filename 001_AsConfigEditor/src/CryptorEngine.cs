@@ -59,7 +59,8 @@ namespace AsConfigEditor
                 using (ICryptoTransform decryptor = aes.CreateDecryptor())
                 {
                     byte[] plain = decryptor.TransformFinalBlock(data, iv.Length, data.Length - iv.Length);
-                    return Encoding.UTF8.GetString(plain);
+                    //strict: text from a wrong key throws here if its padding did not
+                    return new UTF8Encoding(false, true).GetString(plain);
                 }
             }
         }

@@ -209,7 +209,9 @@ namespace Tests
 
             Assert.DoesNotContain("s3cret", File.ReadAllText(_File));
             Assert.Equal("s3cret", Load().Configuration.Password);
-            Assert.NotEqual("s3cret", Load("wrong").Configuration.Password);
+            AsConfig<Settings> wrong = Load("wrong");
+            Assert.NotEqual("s3cret", wrong.Configuration.Password);
+            Assert.Contains(wrong.ErrorLog, e => e.Contains("[Password]"));
         }
 
         [Fact]
