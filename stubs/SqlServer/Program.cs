@@ -195,17 +195,17 @@ namespace SqlServerStandIn
                 BinaryReader r = new BinaryReader(new MemoryStream(Message));
                 r.ReadBytes(r.ReadInt32() - 4);
                 string sql;
-                Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, string> parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 if (IsRpc)
                 {
                     if (r.ReadUInt16() != 0xFFFF || r.ReadUInt16() != 10)
                         throw new SqlError(2812, "Could not find stored procedure.");
                     r.ReadUInt16();
-                    sql = (string)ReadParameter(r, out string name);
+                    sql = ReadParameter(r, out string name);
                     ReadParameter(r, out name);
                     while (r.BaseStream.Position < r.BaseStream.Length)
                     {
-                        object value = ReadParameter(r, out name);
+                        string value = ReadParameter(r, out name);
                         parameters[name] = value;
                     }
                 }
@@ -266,53 +266,23 @@ namespace SqlServerStandIn
             return ((MemoryStream)w.BaseStream).ToArray();
         }
 
-        static object ReadParameter(BinaryReader R, out string Name)
+        static string ReadParameter(BinaryReader R, out string Name)
         {
             Name = Encoding.Unicode.GetString(R.ReadBytes(R.ReadByte() * 2));
             R.ReadByte();
-            byte type = R.ReadByte();
-            if (type == 0x26)
-            {
-                R.ReadByte();
-                int length = R.ReadByte();
-                byte[] data = R.ReadBytes(length);
-                return length == 0 ? null : (object)BitConverter.ToInt64(data.Length == 8 ? data : Pad(data), 0);
-            }
-            if (type == 0x63)
-            {
-                R.ReadInt32();
-                R.ReadBytes(5);
-                return Encoding.Unicode.GetString(R.ReadBytes(R.ReadInt32()));
-            }
-            if (type != 0xE7)
+            //NVARCHAR up to 4000 characters only: what the statements' parameters are
+            if (R.ReadByte() != 0xE7 || R.ReadUInt16() == 0xFFFF)
                 throw new SqlError(8016, "The parameter " + Name + " has a type that this server does not take.");
-            ushort maxLength = R.ReadUInt16();
             R.ReadBytes(5);
-            if (maxLength != 0xFFFF)
-            {
-                ushort length = R.ReadUInt16();
-                return length == 0xFFFF ? null : Encoding.Unicode.GetString(R.ReadBytes(length));
-            }
-            if (R.ReadUInt64() == ulong.MaxValue)
-                return null;
-            MemoryStream plp = new MemoryStream();
-            for (int chunk; (chunk = R.ReadInt32()) != 0; )
-                plp.Write(R.ReadBytes(chunk), 0, chunk);
-            return Encoding.Unicode.GetString(plp.ToArray());
-        }
-
-        static byte[] Pad(byte[] Data)
-        {
-            byte[] padded = new byte[8];
-            Array.Copy(Data, padded, Data.Length);
-            return padded;
+            ushort length = R.ReadUInt16();
+            return length == 0xFFFF ? null : Encoding.Unicode.GetString(R.ReadBytes(length));
         }
 
         #endregion
         #region -== Statements ==-
 
         //runs one statement; gives the result set's columns (rows into Rows), or null when it has none
-        static string[] Execute(string Sql, Dictionary<string, object> Parameters, List<string[]> Rows)
+        static string[] Execute(string Sql, Dictionary<string, string> Parameters, List<string[]> Rows)
         {
             string sql = Regex.Replace(Sql.Trim(), @"\s+", " ");
             Match m;
@@ -373,12 +343,12 @@ namespace SqlServerStandIn
             return G.Value.Replace("]]", "]");
         }
 
-        static string Parameter(Dictionary<string, object> Parameters, string Name)
+        static string Parameter(Dictionary<string, string> Parameters, string Name)
         {
-            object value;
+            string value;
             if (!Parameters.TryGetValue(Name, out value))
                 throw new SqlError(137, "Must declare the scalar variable \"" + Name + "\".");
-            return value == null ? null : value.ToString();
+            return value;
         }
 
         //like SQL Server on Windows, '\' separates a path's parts
@@ -425,8 +395,7 @@ namespace SqlServerStandIn
                 {
                     LogicalName = Database + (isLog ? "_log" : ""),
                     PhysicalName = path,
-                    Type = isLog ? "L" : "D",
-                    Contents = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0]
+                    Type = isLog ? "L" : "D"
                 });
             }
             return files;
@@ -450,6 +419,7 @@ namespace SqlServerStandIn
                     w.Write(files.Count);
                     foreach (BackupFile file in files)
                     {
+                        file.Contents = File.Exists(file.PhysicalName) ? File.ReadAllBytes(file.PhysicalName) : new byte[0];
                         w.Write(file.LogicalName);
                         w.Write(file.PhysicalName);
                         w.Write(file.Type);
