@@ -161,13 +161,12 @@ namespace SqlServerStandIn
             w.Write((byte)5);
             w.Write(Collation);
             w.Write((byte)0);
-            byte[] program = Encoding.Unicode.GetBytes("SQL Server stand-in");
+            const string program = "SQL Server stand-in";
             w.Write((byte)0xAD);
-            w.Write((short)(1 + 4 + 1 + program.Length + 4));
+            w.Write((short)(1 + 4 + 1 + program.Length * 2 + 4));
             w.Write((byte)1);
             w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-            w.Write((byte)(program.Length / 2));
-            w.Write(program);
+            WriteBVarChar(w, program);
             w.Write(new byte[] { 14, 0, 0, 1 });
             WriteDone(w, 0, 0);
             return ((MemoryStream)w.BaseStream).ToArray();
@@ -249,16 +248,15 @@ namespace SqlServerStandIn
             {
                 SqlError error = ex as SqlError ?? new SqlError(50000, ex.Message);
                 byte[] text = Encoding.Unicode.GetBytes(error.Message);
-                byte[] server = Encoding.Unicode.GetBytes("STANDIN");
+                const string server = "STANDIN";
                 w.Write((byte)0xAA);
-                w.Write((short)(4 + 1 + 1 + 2 + text.Length + 1 + server.Length + 1 + 4));
+                w.Write((short)(4 + 1 + 1 + 2 + text.Length + 1 + server.Length * 2 + 1 + 4));
                 w.Write(error.Number);
                 w.Write((byte)1);
                 w.Write((byte)16);
                 w.Write((short)(text.Length / 2));
                 w.Write(text);
-                w.Write((byte)(server.Length / 2));
-                w.Write(server);
+                WriteBVarChar(w, server);
                 w.Write((byte)0);
                 w.Write(1);
                 WriteDone(w, 0x02, 0);
