@@ -7,6 +7,7 @@ using System.Reflection;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Linq;
 
@@ -78,7 +79,7 @@ namespace AsConfigEditor
         {
             Control ctl = null;
             if (typ == typeof(int))
-                ctl = new NumericUpDown();
+                ctl = new NumericUpDown { Minimum = int.MinValue, Maximum = int.MaxValue };
 
             else if (typ == typeof(DateTime))
                 ctl = new DateTimePicker();
@@ -623,7 +624,7 @@ namespace AsConfigEditor
                                     objProp.SetValue(objRet, content, null);
                                     if (!ShowPasswordText)
                                     {
-                                        object[] attrs = objProp.PropertyType.GetCustomAttributes(typeof(PasswordPropertyTextAttribute), false);
+                                        object[] attrs = objProp.GetCustomAttributes(typeof(PasswordPropertyTextAttribute), false);
 
                                         if (attrs.Length == 0)
                                         {
@@ -632,7 +633,7 @@ namespace AsConfigEditor
                                             PasswordPropertyTextAttribute passwordAttribute = new PasswordPropertyTextAttribute(true);
                                             DescriptionAttribute descriptionAttribute = new DescriptionAttribute("This property is encrypted");
 
-                                            TypeDescriptor.AddAttributes(objProp, passwordAttribute);
+                                            TypeDescriptor.AddProvider(new PropertyAttributesProvider(TypeDescriptor.GetProvider(objRet), objProp.Name, passwordAttribute, descriptionAttribute), objRet);
                                         }
 
                                     }
@@ -838,6 +839,58 @@ namespace AsConfigEditor
             }
         }
 
+        //gives one property of an object more attributes, as TypeDescriptor.AddAttributes does for a type
+        private sealed class PropertyAttributesProvider : TypeDescriptionProvider
+        {
+            private readonly string _PropertyName;
+            private readonly Attribute[] _Attributes;
+
+            public PropertyAttributesProvider(TypeDescriptionProvider Parent, string PropertyName, params Attribute[] Attributes)
+                : base(Parent)
+            {
+                _PropertyName = PropertyName;
+                _Attributes = Attributes;
+            }
+
+            public override ICustomTypeDescriptor GetTypeDescriptor(Type ObjectType, object Instance)
+            {
+                return new PropertyAttributesDescriptor(base.GetTypeDescriptor(ObjectType, Instance), this);
+            }
+
+            private sealed class PropertyAttributesDescriptor : CustomTypeDescriptor
+            {
+                private readonly PropertyAttributesProvider _Provider;
+
+                public PropertyAttributesDescriptor(ICustomTypeDescriptor Parent, PropertyAttributesProvider Provider)
+                    : base(Parent)
+                {
+                    _Provider = Provider;
+                }
+
+                public override PropertyDescriptorCollection GetProperties()
+                {
+                    return AddAttributes(base.GetProperties());
+                }
+
+                public override PropertyDescriptorCollection GetProperties(Attribute[] Attributes)
+                {
+                    return AddAttributes(base.GetProperties(Attributes));
+                }
+
+                private PropertyDescriptorCollection AddAttributes(PropertyDescriptorCollection Properties)
+                {
+                    PropertyDescriptor[] props = new PropertyDescriptor[Properties.Count];
+                    for (int i = 0; i < props.Length; i++)
+                    {
+                        props[i] = Properties[i];
+                        if (props[i].Name == _Provider._PropertyName)
+                            props[i] = TypeDescriptor.CreateProperty(props[i].ComponentType, props[i], _Provider._Attributes);
+                    }
+                    return new PropertyDescriptorCollection(props);
+                }
+            }
+        }
+
         #endregion
         #region -== Serialization Functions ==-
 
@@ -990,7 +1043,7 @@ namespace AsConfigEditor
                 {
                     if (objType.IsEnum)
                     {
-                        MethodInfo mthd = objType.GetMethods()[2];
+                        MethodInfo mthd = objType.GetMethod("ToString", Type.EmptyTypes);
                         object oValue = mthd.Invoke(obj, null);
                         tbl.Rows[0]["Value"] = oValue;
 
@@ -1048,6 +1101,43 @@ namespace AsConfigEditor
         private void CheckSerialization(Type objType)
         {
 
+        }
+
+        //lets a binary config file hold only the types that T is made of
+        private sealed class ConfigBinder : SerializationBinder
+        {
+            private readonly HashSet<Type> _Types = new HashSet<Type>();
+
+            public ConfigBinder()
+            {
+                AddType(typeof(T));
+            }
+
+            private void AddType(Type Typ)
+            {
+                if (Typ == null || !_Types.Add(Typ))
+                    return;
+                AddType(Typ.GetElementType());
+                foreach (Type arg in Typ.GetGenericArguments())
+                    AddType(arg);
+                for (Type t = Typ; t != null; t = t.BaseType)
+                {
+                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (!field.IsNotSerialized)
+                            AddType(field.FieldType);
+                    }
+                }
+            }
+
+            public override Type BindToType(string AssemblyName, string TypeName)
+            {
+                Type typ = Type.GetType(TypeName + ", " + AssemblyName);
+                //a generic over those types too, such as the comparer a Dictionary<string, int> keeps
+                if (typ == null || !(_Types.Contains(typ) || typ.IsGenericType && typ.GetGenericArguments().All(_Types.Contains)))
+                    throw new SerializationException("Type [" + TypeName + "] is not part of the configuration");
+                return typ;
+            }
         }
 
         #endregion
@@ -1119,6 +1209,7 @@ namespace AsConfigEditor
                         {
                             _Config.ReadXml(_Filename);
                             _Config.WriteXmlSchema(fnSchema);
+                            _Config.Reset();
                         }
                         //load the schema
                         _Config.ReadXmlSchema(fnSchema);
@@ -1146,6 +1237,7 @@ namespace AsConfigEditor
                     else
                     {
                         BinaryFormatter formatter = new BinaryFormatter();
+                        formatter.Binder = new ConfigBinder();
 
                         using (FileStream fs = File.Open(Filename, FileMode.Open))
                         {
@@ -1210,7 +1302,7 @@ namespace AsConfigEditor
                      try
                      {
                       SaveChanges(_EditForm, UIType);
-                 
+                      _IsNewCreated = false;
                      }
                      catch (Exception err)
                      {

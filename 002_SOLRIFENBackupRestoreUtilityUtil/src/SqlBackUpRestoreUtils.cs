@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 
 namespace SOLRIFEN.BackupRestoreUtility.Utils
 {
@@ -38,6 +39,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
 
         public string BackupDatabase(string Database ,string PhysicalOutputFolder)
         {
+            Failed = false;
             string res = string.Empty;
             string sql = @"USE [%DB]
                 BACKUP DATABASE [%DB]
@@ -135,7 +137,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
                     {
                         addapter.Fill(dt);
                         string MdfPath = dt.Rows[0]["physical_name"].ToString();
-                        string LdfPath = dt.Rows[1]["physical_name"].ToString();
+                        string LdfPath = dt.Rows.Cast<DataRow>().First(r => r["type"].ToString() == "1")["physical_name"].ToString();
                         res = new DbFilesInfo { MdfPath = MdfPath, LdfPath = LdfPath,Database = Database };
                     }
                 }
@@ -173,7 +175,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
             using (var dt = GetRestoreInfo(BackupFile))
             {
                 string MdfBackupLogicalName = dt.Rows[0]["LogicalName"].ToString();
-                string LdfBackupLogicalName = dt.Rows[1]["LogicalName"].ToString();
+                string LdfBackupLogicalName = dt.Rows.Cast<DataRow>().First(r => r["Type"].ToString() == "L")["LogicalName"].ToString();
                 using (var cmd = new SqlCommand(sqlCreate, _Con))
                 {
                     cmd.Parameters.AddWithValue("@DbName", Database ?? string.Empty);

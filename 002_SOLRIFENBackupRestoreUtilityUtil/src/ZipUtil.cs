@@ -134,7 +134,10 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
         static AsFileRepositoryItemPath GetFileFolder(Uri uri)
         {
             AsFileRepositoryItemPath result = new AsFileRepositoryItemPath();
-            string[] inputs = uri.OriginalString.Split('/', '\\');
+            string[] inputs = Uri.UnescapeDataString(uri.OriginalString).Split('/', '\\');
+            //an escaped ".." would leave the output folder
+            if (Array.IndexOf(inputs, "..") >= 0)
+                throw new IOException("The part " + uri.OriginalString + " is outside the repository.");
             result.FileVersion = inputs[inputs.Length - 1];
             result.FileFolder = inputs[inputs.Length - 2];
             result.RootFolder = inputs[inputs.Length - 3];
@@ -142,7 +145,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
         }
         static string GetFilenameFromUri(Uri uri)
         {
-            string[] inputs = uri.OriginalString.Split('/', '\\');
+            string[] inputs = Uri.UnescapeDataString(uri.OriginalString).Split('/', '\\');
             return inputs[inputs.Length - 1];
         }
 

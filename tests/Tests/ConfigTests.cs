@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using AsConfigEditor;
 using Xunit;
@@ -97,7 +100,7 @@ namespace Tests
         {
             S.Name = "alpha";
             S.Password = "s3cret";
-            S.Count = 42;
+            S.Count = 420;
             S.Price = 12.5m;
             S.Enabled = true;
             S.When = new DateTime(2024, 5, 6, 7, 8, 9);
@@ -140,7 +143,7 @@ namespace Tests
             Assert.True(reloaded.IsLoaded);
             Assert.Equal("alpha", s.Name);
             Assert.Equal("s3cret", s.Password);
-            Assert.Equal(42, s.Count);
+            Assert.Equal(420, s.Count);
             Assert.Equal(12.5m, s.Price);
             Assert.True(s.Enabled);
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), s.When);
@@ -149,6 +152,13 @@ namespace Tests
             Assert.Equal("db.local", s.Inner.Host);
             Assert.Equal(new[] { "one", "two" }, s.Items.Select(i => i.Label));
             Assert.Equal("p1", s.Parts.Single().Label);
+
+            //without its schema, the XML is read once and the schema written again
+            File.Delete(Path.ChangeExtension(_File, ".xsd"));
+            Settings noSchema = Load().Configuration;
+            Assert.Equal("alpha", noSchema.Name);
+            Assert.Equal(new[] { "one", "two" }, noSchema.Items.Select(i => i.Label));
+            Assert.True(File.Exists(Path.ChangeExtension(_File, ".xsd")));
         }
 
         [Fact]
@@ -173,9 +183,11 @@ namespace Tests
             AsConfig<Settings> config = Load();
             config.UIType = AsConfigEditorType.UserFriendly;
             DateTime when = new DateTime(2025, 1, 2, 3, 4, 5);
+            decimal shownCount = 0;
 
             Drive(config, "btnOK", f =>
             {
+                shownCount = Find<NumericUpDown>(f, "ctlCount").Value;
                 Assert.Equal(TableCount(), Find<TabControl>(f, "pgControl").TabPages.Count);
                 Assert.Equal('*', Find<TextBox>(f, "ctlPassword").PasswordChar);
                 Assert.Equal("s3cret", Find<TextBox>(f, "ctlPassword").Text);
@@ -187,6 +199,7 @@ namespace Tests
             });
 
             Settings s = Load().Configuration;
+            Assert.Equal(420, shownCount);
             Assert.Equal("beta", s.Name);
             Assert.Equal(7, s.Count);
             Assert.Equal(when, s.When);
@@ -208,10 +221,19 @@ namespace Tests
             SaveFilled();
 
             Assert.DoesNotContain("s3cret", File.ReadAllText(_File));
-            Assert.Equal("s3cret", Load().Configuration.Password);
+            Settings loaded = Load().Configuration;
+            Assert.Equal("s3cret", loaded.Password);
+            Assert.True(IsPassword(loaded, "Password"));
+            Assert.False(IsPassword(loaded, "Name"));
             AsConfig<Settings> wrong = Load("wrong");
             Assert.NotEqual("s3cret", wrong.Configuration.Password);
             Assert.Contains(wrong.ErrorLog, e => e.Contains("[Password]"));
+        }
+
+        //as the System editor's PropertyGrid sees the property
+        private static bool IsPassword(object Component, string Property)
+        {
+            return ((PasswordPropertyTextAttribute)TypeDescriptor.GetProperties(Component)[Property].Attributes[typeof(PasswordPropertyTextAttribute)]).Password;
         }
 
         [Fact]
@@ -227,6 +249,13 @@ namespace Tests
             AsConfig<Settings> reloaded = new AsConfig<Settings>();
             reloaded.LoadConfig(file, true);
             Assert.Equal("binary", reloaded.Configuration.Name);
+
+            using (FileStream fs = File.Create(file))
+            {
+                new BinaryFormatter().Serialize(fs, new ArrayList { "other" });
+            }
+            Exception ex = Assert.Throws<Exception>(() => new AsConfig<Settings>().LoadConfig(file, true));
+            Assert.Contains("Invalid serialized object", ex.Message);
         }
 
         [Fact]

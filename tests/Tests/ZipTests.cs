@@ -48,11 +48,11 @@ namespace Tests
         }
 
         [Fact]
-        public void ArchivesWrittenWithSlashes_ExtractTheSame()
+        public void ArchivesWrittenWithSlashesAndEscapes_ExtractTheSame()
         {
             string zip = Path.Combine(_Dir, "s.zip");
             using (Package package = Package.Open(zip, FileMode.Create))
-            using (StreamWriter w = new StreamWriter(package.CreatePart(new Uri("/Root/Folder/s.txt", UriKind.Relative), "").GetStream()))
+            using (StreamWriter w = new StreamWriter(package.CreatePart(new Uri("/Root/My%20Folder/s%20t.txt", UriKind.Relative), "").GetStream()))
             {
                 w.Write("slashes");
             }
@@ -60,8 +60,8 @@ namespace Tests
             ZipUtil.Extract(zip, Path.Combine(_Dir, "flat"));
             ZipUtil.ExtractSOLRIFENFileRepository(zip, Path.Combine(_Dir, "repo"));
 
-            Assert.Equal("slashes", File.ReadAllText(Path.Combine(_Dir, "flat", "s.txt")));
-            Assert.Equal("slashes", File.ReadAllText(Path.Combine(_Dir, "repo", "Root", "Folder", "s.txt")));
+            Assert.Equal("slashes", File.ReadAllText(Path.Combine(_Dir, "flat", "s t.txt")));
+            Assert.Equal("slashes", File.ReadAllText(Path.Combine(_Dir, "repo", "Root", "My Folder", "s t.txt")));
         }
     }
 }
