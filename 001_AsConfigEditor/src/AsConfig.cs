@@ -109,7 +109,7 @@ namespace AsConfigEditor
             return tct;
         }
 
-        private Panel CreateControls(Form parentForm, int ContainerHeight, Type obj)
+        private Panel CreateControls(Form parentForm, int ContainerHeight, Type objType)
         {
             //add controls
             int ctrlX = 5;
@@ -128,32 +128,32 @@ namespace AsConfigEditor
             parentForm.Width = fixedwidth * MaxCols;
 
             TabControl tctCtrl = new TabControl();
-            PropertyInfo[] ctrls = obj.GetProperties();
+            PropertyInfo[] props = objType.GetProperties();
 
             //create tab
             TabPage pg = new TabPage();
-            pg.Text = obj.Name;
+            pg.Text = objType.Name;
             tctCtrl.TabPages.Add(pg);
 
             Panel pnl = new Panel
             {
                 Top = 0,
                 Dock = DockStyle.Fill,
-                Name = "pnlControls" + obj.Name
+                Name = "pnlControls" + objType.Name
             };
 
             pg.Controls.Add(pnl);
 
-            foreach (PropertyInfo ctrl in ctrls)
+            foreach (PropertyInfo prop in props)
             {
                 Label ctrlLabel = null;
-                Control ctrlEdit = CreateEditControl(ctrl.PropertyType, ctrl.Name);
-                ctrlEdit.Name = "ctl" + ctrl.Name;
+                Control ctrlEdit = CreateEditControl(prop.PropertyType, prop.Name);
+                ctrlEdit.Name = "ctl" + prop.Name;
                 //create control for each property
-                TypeCode typCode = Type.GetTypeCode(ctrl.PropertyType);
+                TypeCode typCode = Type.GetTypeCode(prop.PropertyType);
                 if (typCode == TypeCode.Object)
                 {
-                    Panel pnlC = CreateControls(parentForm, ContainerHeight, ctrl.PropertyType);
+                    Panel pnlC = CreateControls(parentForm, ContainerHeight, prop.PropertyType);
                     TabControl tabPages = FindPageControl(pg);
                     if (tabPages == null)
                     {
@@ -166,7 +166,7 @@ namespace AsConfigEditor
                     }
                     else
                     {
-                        TabPage tpg = new TabPage(ctrl.Name);
+                        TabPage tpg = new TabPage(prop.Name);
                         tabPages.TabPages.Add(tpg);
                         tpg.Controls.Add(pnlC);
                     }
@@ -179,8 +179,8 @@ namespace AsConfigEditor
                     {
                         Label lbl = new Label
                         {
-                            Name = "lbl" + ctrl.Name,
-                            Text = ctrl.Name,
+                            Name = "lbl" + prop.Name,
+                            Text = prop.Name,
                             Top = ctrlY,
                             Left = ctrlX,
                             Width = ctrlLabelWidth,
@@ -210,7 +210,7 @@ namespace AsConfigEditor
 
                     ctrlEdit.Top = ctrlY;
                     ctrlEdit.Width = ctrlEditWidth;
-                    ctrlEdit.Tag = ctrl.Name;
+                    ctrlEdit.Tag = prop.Name;
                     string ctrlOldValue = string.Empty;
 
                     rowLimit += 1;
@@ -519,8 +519,8 @@ namespace AsConfigEditor
                 foreach (DataRow dr in tbl.Rows)
                 {
                     retobj = Activator.CreateInstance(elemtype);
-                    PropertyInfo[] streetProperty = elemtype.GetProperties();
-                    foreach (PropertyInfo pinfo in streetProperty)
+                    PropertyInfo[] elemProps = elemtype.GetProperties();
+                    foreach (PropertyInfo pinfo in elemProps)
                     {
                         if (dr[pinfo.Name].GetType() != typeof(DBNull))
                             pinfo.SetValue(retobj, dr[pinfo.Name], null);
@@ -540,7 +540,7 @@ namespace AsConfigEditor
 
                 objRet = (Object)Activator.CreateInstance(typ);
 
-                Type t_ElementType = typ.GetProperty("Item").PropertyType;
+                Type itemType = typ.GetProperty("Item").PropertyType;
 
                 object objc = null;
 
@@ -552,11 +552,11 @@ namespace AsConfigEditor
                     {
                         foreach (DataRow dr in tbl.Rows)
                         {
-                            if (IsClassType(t_ElementType))
+                            if (IsClassType(itemType))
                             {
-                                objc = Activator.CreateInstance(t_ElementType);
-                                PropertyInfo[] streetProperty2 = t_ElementType.GetProperties();
-                                foreach (PropertyInfo pinfo in streetProperty2)
+                                objc = Activator.CreateInstance(itemType);
+                                PropertyInfo[] elemProps = itemType.GetProperties();
+                                foreach (PropertyInfo pinfo in elemProps)
                                 {
                                     if (dr[pinfo.Name].GetType() != typeof(DBNull))
                                         pinfo.SetValue(objc, dr[pinfo.Name], null);
@@ -574,14 +574,14 @@ namespace AsConfigEditor
                     }
                     else
                     {
-                        if (IsClassType(t_ElementType))
+                        if (IsClassType(itemType))
                         {
-                            objc = Activator.CreateInstance(t_ElementType);
+                            objc = Activator.CreateInstance(itemType);
                         }
                         else
                         {
                             objc = new object();
-                            if (t_ElementType == typeof(string))
+                            if (itemType == typeof(string))
                             {
                                 objc = string.Empty;
                             }
