@@ -177,7 +177,7 @@ namespace AsConfigEditor
                 {
                     if (!(ctrlEdit is CheckBox))
                     {
-                        Label lbl = new Label
+                        ctrlLabel = new Label
                         {
                             Name = "lbl" + prop.Name,
                             Text = prop.Name,
@@ -186,9 +186,6 @@ namespace AsConfigEditor
                             Width = ctrlLabelWidth,
                             AutoSize = false
                         };
-
-
-                        ctrlLabel = lbl;
 
                     }
 
@@ -211,7 +208,6 @@ namespace AsConfigEditor
                     ctrlEdit.Top = ctrlY;
                     ctrlEdit.Width = ctrlEditWidth;
                     ctrlEdit.Tag = prop.Name;
-                    string ctrlOldValue = string.Empty;
 
                     rowLimit += 1;
                     ctrlX = ctrlEdit.Left
@@ -338,8 +334,7 @@ namespace AsConfigEditor
                 TabControl pgControl = new TabControl();
                 pgControl.Name = "pgControl";
                 pgControl.Dock = DockStyle.Fill;
-                TabControl tctCtrl = pgControl;
-                pnlMain.Controls.Add(tctCtrl);
+                pnlMain.Controls.Add(pgControl);
                 //create controls from table config
                 //add controls
                 int ctrlX = 5;
@@ -460,7 +455,7 @@ namespace AsConfigEditor
                         }
                     }
 
-                    tctCtrl.TabPages.Add(pg);
+                    pgControl.TabPages.Add(pg);
                 }
             }
             else
@@ -534,11 +529,7 @@ namespace AsConfigEditor
 
             else if (typ.BaseType.IsGenericType || typ.IsGenericType)
             {
-                TypeCode typCode = Type.GetTypeCode(typ);
-
-                PropertyInfo[] objProps = typ.GetProperties();
-
-                objRet = (Object)Activator.CreateInstance(typ);
+                objRet = Activator.CreateInstance(typ);
 
                 Type itemType = typ.GetProperty("Item").PropertyType;
 
@@ -628,8 +619,6 @@ namespace AsConfigEditor
 
                                         if (attrs.Length == 0)
                                         {
-                                            object val = objProp.GetValue(objRet, null);
-
                                             PasswordPropertyTextAttribute passwordAttribute = new PasswordPropertyTextAttribute(true);
                                             DescriptionAttribute descriptionAttribute = new DescriptionAttribute("This property is encrypted");
 
@@ -706,7 +695,7 @@ namespace AsConfigEditor
                                 string rowValue = tbl.Rows[0]["Value"].ToString();
                                 try
                                 {
-                                    objRet = Enum.Parse(typ, tbl.Rows[0]["Value"].ToString());
+                                    objRet = Enum.Parse(typ, rowValue);
                                 }
                                 catch (Exception err)
                                 {
@@ -723,8 +712,6 @@ namespace AsConfigEditor
                             {
                                 if (tbl.Rows[0].GetType() != typeof(DBNull))
                                 {
-                                    PropertyInfo t = typ.GetProperty("Name");
-
                                     string cValue = tbl.Rows[0]["Value"].ToString().Replace("Color [", "").Replace("]", "");
                                     string[] colorArray = cValue.Split(',');
                                     Color cret = Color.Empty;
@@ -759,9 +746,7 @@ namespace AsConfigEditor
         private Object FillObject(Type objType)
         {
             parentType = objType;
-            Object objRet = CreateObject(_Config, _Config.Tables[0].TableName, objType);
-
-            return objRet;
+            return CreateObject(_Config, _Config.Tables[0].TableName, objType);
         }
 
         private void SaveChanges(Form EditForm, AsConfigEditorType editorType)
@@ -899,7 +884,6 @@ namespace AsConfigEditor
             PropertyInfo[] objProps = null;
             Object[] objProp = null;
             TypeCode typCode;
-            Type t = null;
 
             if (objType.FullName == "System.Object")
                 return;
@@ -908,15 +892,13 @@ namespace AsConfigEditor
             {
                 if (objType.BaseType.IsGenericType || objType.IsGenericType)
                 {
-                    typCode = Type.GetTypeCode(objType);
                     objProp = new Object[1];
                     objProps = objType.GetProperty("Item").PropertyType.GetProperties();
                 }
                 else if (objType.IsArray)
                 {
                     objProp = new Object[1];
-                    t = objType.GetElementType();
-                    objProps = t.GetProperties();
+                    objProps = objType.GetElementType().GetProperties();
                 }
             }
             else
@@ -1008,12 +990,10 @@ namespace AsConfigEditor
             else
             {
                 objProps = objType.GetProperties();
-                TypeCode typCode = TypeCode.Empty;
                 if (objType.IsClass)
                 {
                     foreach (PropertyInfo objProp in objProps)
                     {
-                        typCode = Type.GetTypeCode(objProp.PropertyType);
                         if (IsClassType(objProp.PropertyType) || objProp.PropertyType.IsGenericType)
                         {
                             SetDataSetValuesFromObject(objProp.GetValue(obj, null), dsConfig, objProp.Name);
@@ -1077,10 +1057,9 @@ namespace AsConfigEditor
             _Config = new DataSet(Path.GetFileNameWithoutExtension(SaveToFilename));
 
             string prefix = Path.GetFileNameWithoutExtension(SaveToFilename);
-            string nm = objType.Name;
 
             _Config.Namespace = prefix;
-            CreateConfigTable(_Config, nm, objType);
+            CreateConfigTable(_Config, objType.Name, objType);
             _Config.WriteXmlSchema(Path.ChangeExtension(SaveToFilename, ".xsd"));
             _Config.WriteXml(SaveToFilename);
 
