@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Management;
 using System.Net;
 using System.Net.Sockets;
@@ -19,36 +18,34 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
             var everyone = new ManagementClass(new ManagementPath("Win32_Trustee"), null);
             everyone["Name"] = "Everyone";
             everyone["SID"] = sidArray;
-            var dacl = new ManagementClass(new ManagementPath("Win32_Ace"), null);
-            dacl["AccessMask"] = 2032127;
-            dacl["AceFlags"] = AceFlags.ObjectInherit | AceFlags.ContainerInherit;
-            dacl["AceType"] = AceType.AccessAllowed;
-            dacl["Trustee"] = everyone;
+            var ace = new ManagementClass(new ManagementPath("Win32_Ace"), null);
+            ace["AccessMask"] = (int)FileSystemRights.FullControl;
+            ace["AceFlags"] = AceFlags.ObjectInherit | AceFlags.ContainerInherit;
+            ace["AceType"] = AceType.AccessAllowed;
+            ace["Trustee"] = everyone;
             var sd = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"), null);
-            sd["ControlFlags"] = 4;//SE_DACL_PRESENT 
-            sd["DACL"] = new object[] { dacl };
-            string path = Folder;
-            string ShareName = System.IO.Path.GetFileName(Folder);
-            string description = "";
+            sd["ControlFlags"] = (int)ControlFlags.DiscretionaryAclPresent;
+            sd["DACL"] = new object[] { ace };
+            string ShareName = Path.GetFileName(Folder);
             ManagementClass managementClass = new ManagementClass("win32_share");
             ManagementBaseObject inParams = managementClass.GetMethodParameters("Create");
-            inParams["Description"] = description;
+            inParams["Description"] = "";
             inParams["Name"] = ShareName;
-            inParams["Path"] = path;
+            inParams["Path"] = Folder;
             inParams["Type"] = 0x0; //Disk Drive 
             inParams["MaximumAllowed"] = null; //Unlimited 
             inParams["Password"] = null; //No Password 
             inParams["Access"] = sd; //Give access 
             ManagementBaseObject outParams = managementClass.InvokeMethod("Create", inParams, null);
-            if ((uint)(outParams.Properties["ReturnValue"].Value) != 0)
+            if ((uint)outParams.Properties["ReturnValue"].Value != 0)
             {
                 throw new Exception("Unable to share directory.");
             }
-            var  t =  Dns.GetHostAddresses(Dns.GetHostName()).ToList();
+            var addresses = Dns.GetHostAddresses(Dns.GetHostName());
             string myip = "";
-            foreach (System.Net.IPAddress ip in t)
+            foreach (IPAddress ip in addresses)
             {
-                if(ip.AddressFamily ==  System.Net.Sockets.AddressFamily.InterNetwork)
+                if(ip.AddressFamily == AddressFamily.InterNetwork)
                 {
                     myip = ip.ToString();
                     break;
@@ -61,13 +58,12 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
         {
             bool result = false;
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from win32_share");
-            ManagementClass managementClass = new ManagementClass("Win32_Share");
-            foreach (ManagementObject mo2 in searcher.Get())
+            foreach (ManagementObject share in searcher.Get())
             {
-                if (mo2["Type"].ToString() == "0" && mo2["Name"].ToString() == Folder)
+                if (share["Type"].ToString() == "0" && share["Name"].ToString() == Folder)
                 {
-                    var x = mo2.InvokeMethod("delete", null, null);
-                    if ((uint)(x).Properties["ReturnValue"].Value != 0)
+                    var outParams = share.InvokeMethod("delete", null, null);
+                    if ((uint)outParams.Properties["ReturnValue"].Value != 0)
                     {
                         result = false;
                     }
