@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -15,7 +16,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
     public class SqlBackUpRestoreUtils
     {
         public bool Failed { get; private set; }
-        public System.Collections.Generic.List<string> ErrorList { get; private set; }
+        public List<string> ErrorList { get; private set; }
         public string LastError { get; private set; }
         private SqlConnection _Con;
 
@@ -29,7 +30,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
                 Password = Password ?? string.Empty
             };
             _Con = new SqlConnection(builder.ConnectionString);
-            ErrorList = new System.Collections.Generic.List<string>();
+            ErrorList = new List<string>();
         }
 
         private static string QuoteIdentifier(string name)
@@ -99,7 +100,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
             try
             {
                 _Con.Open();
-                using (var addapter = new SqlDataAdapter(@"SELECT SUBSTRING(
+                using (var adapter = new SqlDataAdapter(@"SELECT SUBSTRING(
                                        physical_name,
                                        1,
                                        CHARINDEX(N'master.mdf', LOWER(physical_name)) - 1
@@ -110,7 +111,7 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
                 {
                     using (var dt = new DataTable())
                     {
-                        addapter.Fill(dt);
+                        adapter.Fill(dt);
                         res = dt.Rows[0][0].ToString();
                     }
                 }
@@ -131,11 +132,11 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
             try
             {
                 _Con.Open();
-                using (var addapter = new SqlDataAdapter(@"USE [%DB] SELECT * FROM sys.database_files AS df ORDER BY df.[type]".Replace("%DB", QuoteIdentifier(Database)), _Con))
+                using (var adapter = new SqlDataAdapter(@"USE [%DB] SELECT * FROM sys.database_files AS df ORDER BY df.[type]".Replace("%DB", QuoteIdentifier(Database)), _Con))
                 {
                     using (var dt = new DataTable())
                     {
-                        addapter.Fill(dt);
+                        adapter.Fill(dt);
                         string MdfPath = dt.Rows[0]["physical_name"].ToString();
                         string LdfPath = dt.Rows.Cast<DataRow>().First(r => r["type"].ToString() == "1")["physical_name"].ToString();
                         res = new DbFilesInfo { MdfPath = MdfPath, LdfPath = LdfPath,Database = Database };
