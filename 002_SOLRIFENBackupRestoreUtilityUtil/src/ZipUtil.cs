@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Packaging;
-using System.Security;
 
 namespace SOLRIFEN.BackupRestoreUtility.Utils
 {
@@ -66,11 +65,9 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
             long bufferSize = inputStream.Length < BUFFER_SIZE ? inputStream.Length : BUFFER_SIZE;
             byte[] buffer = new byte[bufferSize];
             int bytesRead = 0;
-            long bytesWritten = 0;
             while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) != 0)
             {
                 outputStream.Write(buffer, 0, bytesRead);
-                bytesWritten += bufferSize;
             }
         }
 
@@ -84,14 +81,14 @@ namespace SOLRIFEN.BackupRestoreUtility.Utils
             {
                 foreach (PackagePart part in zip.GetParts())
                 {
-                    AsFileRepositoryItemPath FolderPath = GetFileFolder(part.Uri);
-                    string rootpath = System.IO.Path.Combine(OutputFolder, FolderPath.RootFolder);
-                    string outpath = System.IO.Path.Combine(rootpath, FolderPath.FileFolder);
+                    AsFileRepositoryItemPath itemPath = GetFileFolder(part.Uri);
+                    string rootpath = System.IO.Path.Combine(OutputFolder, itemPath.RootFolder);
+                    string outpath = System.IO.Path.Combine(rootpath, itemPath.FileFolder);
                     if(!System.IO.Directory.Exists(rootpath))
                         System.IO.Directory.CreateDirectory(rootpath);
                     if (!System.IO.Directory.Exists(outpath))
                         System.IO.Directory.CreateDirectory(outpath);
-                    string outstreampath = System.IO.Path.Combine(outpath, FolderPath.FileVersion);
+                    string outstreampath = System.IO.Path.Combine(outpath, itemPath.FileVersion);
                     using (Stream source = part.GetStream(FileMode.Open, FileAccess.Read))
                     using (Stream destination = System.IO.File.Create(outstreampath))
                     {
