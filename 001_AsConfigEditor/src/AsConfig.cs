@@ -762,7 +762,7 @@ namespace AsConfigEditor
                     {
                         foreach (TabPage pnl in pg.TabPages)
                         {
-                            string queryName = pnl.Text;
+                            string tblName = pnl.Text;
 
                             foreach (Control ctl in pnl.Controls)
                             {
@@ -772,22 +772,22 @@ namespace AsConfigEditor
                                     if (!(ctl is Label))
                                     {
                                         if (ctl is CheckBox)
-                                            _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = (ctl as CheckBox).Checked;
+                                            _Config.Tables[tblName].Rows[0][ctl.Tag.ToString()] = (ctl as CheckBox).Checked;
                                         else if (ctl is DateTimePicker)
-                                            _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = (ctl as DateTimePicker).Value;
+                                            _Config.Tables[tblName].Rows[0][ctl.Tag.ToString()] = (ctl as DateTimePicker).Value;
                                         else if (ctl is NumericUpDown)
-                                            _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = (ctl as NumericUpDown).Value;
+                                            _Config.Tables[tblName].Rows[0][ctl.Tag.ToString()] = (ctl as NumericUpDown).Value;
                                         else
                                         {
                                             if (_EncryptFields.IndexOf(ctl.Tag.ToString()) < 0)
                                             {
-                                                _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = ctl.Text;
+                                                _Config.Tables[tblName].Rows[0][ctl.Tag.ToString()] = ctl.Text;
                                             }
                                             else
                                             {
                                                 try
                                                 {
-                                                    _Config.Tables[queryName].Rows[0][ctl.Tag.ToString()] = CryptorEngine.Encrypt(ctl.Text, _EncryptPassword, true);
+                                                    _Config.Tables[tblName].Rows[0][ctl.Tag.ToString()] = CryptorEngine.Encrypt(ctl.Text, _EncryptPassword, true);
 
                                                 }
                                                 catch (Exception err)
