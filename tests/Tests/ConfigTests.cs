@@ -153,7 +153,7 @@ namespace Tests
             Assert.Equal(new[] { "one", "two" }, s.Items.Select(i => i.Label));
             Assert.Equal("p1", s.Parts.Single().Label);
 
-            //without its schema, the XML is read once and the schema written again
+            //without its schema, the schema is written again and the items are not loaded twice
             File.Delete(Path.ChangeExtension(_File, ".xsd"));
             Settings noSchema = Load().Configuration;
             Assert.Equal("alpha", noSchema.Name);
