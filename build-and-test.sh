@@ -28,7 +28,9 @@ done
 
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log=$(mktemp)
-xvfb-run -a mono "$runner" tests/Tests/bin/Debug/net48/Tests.dll -parallel none 2>&1 | tee "$log"
+# -noreset: Xvfb resets when its first client leaves, and a connection made during that reset is refused.
+# -noappdomain: Mono can hang unloading the tests' AppDomain when the run ends.
+xvfb-run -a -s "-noreset -screen 0 1280x1024x24" mono "$runner" tests/Tests/bin/Debug/net48/Tests.dll -parallel none -noappdomain 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$log" | tail -1)
 read -r total errors failed skipped <<<"$(echo "$summary" | tr -dc '0-9 ' | tr -s ' ')"
