@@ -28,7 +28,7 @@ done
 
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log=$(mktemp)
-# -noreset: Xvfb resets when its first client leaves, and a connection made during that reset is refused.
+# -noreset: Xvfb resets whenever its last client leaves (the tests open and close one first); a connection made during that reset can be refused.
 # -noappdomain: Mono can hang unloading the tests' AppDomain when the run ends.
 xvfb-run -a -s "-noreset -screen 0 1280x1024x24" mono "$runner" tests/Tests/bin/Debug/net48/Tests.dll -parallel none -noappdomain 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
